@@ -59,9 +59,8 @@ namespace Microsoft.VisualStudio.Modeling
 				case BUFFER_E_SCC_RELOAD		 : return true;
 			}
 
-			// Every locked or read-only code also counts as a cancel, so callers of this method
-			// never need to check both groups.
-			return IsErrorCodeRelatedToTextBufferLocked(code);
+			// A locked or read-only buffer is a persistent failure, not a cancel.
+			return false;
 		}
 
 		/// <summary>
