@@ -78,18 +78,17 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
             // That is why treeColumn keeps the column that was requested.
             ITEMPOSITION itemPos = this.TrackCell(nextStartRow, ref relativeColumn);
             VirtualTree.TREENODE child;
-            int max = 0;
             VirtualTree.TREENODE last;
             last = itemPos.ParentNode;
+            // max is the column count of the item that owns this row. Every run of a jagged
+            // branch stops at the first row of another width.
+            int max = last.GetColumnCount(itemPos.Index);
             level = (int)itemPos.Level;
             bool attemptFill = true;
-            bool jagged = false;
+            bool jagged = last.JaggedColumns;
             BlankExpansionData bed;
             if (itemPos.IsBlank(relativeColumn))
             {
-                // max is the column count of the item that owns this row. It is only set on the
-                // blank path, so later jagged comparisons rely on it.
-                max = last.GetColumnCount(itemPos.Index);
                 // Done if the first row == our column count (that means we are past the end
                 // of the item at the row identified by this row's index). Otherwise, we
                 // return the blank cell and the next time will normalize to the next item.
@@ -224,6 +223,16 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
                                     break;
                                 }
                                 lastIndex = local;
+                            }
+                            // A complex sub item in this column shows its own items from the
+                            // child's row on, so the run ends above that row and the next call
+                            // starts inside the sub item.
+                            SUBITEMNODE complexItem = (relativeColumn == 0 || child.Index == itemPos.Index) ? null : child.SubItemAtColumn(relativeColumn);
+                            if (complexItem != null && complexItem.RootNode.ComplexSubItem && complexItem.RootNode.Expanded && complexItem.RootNode.TotalCount > 0)
+                            {
+                                lastRelativeRow = child.Index - 1;
+                                child = null;
+                                break;
                             }
                             int subItemGain = child.ImmedSubItemGain;
                             // The && binds tighter than the ||. A child ends the run when it is
