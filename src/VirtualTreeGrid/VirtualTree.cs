@@ -475,12 +475,8 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
             {
                 if (value)
                 {
-                    // The first delay clears any shuffle left pending, so only shuffles that end
-                    // inside this delay are deferred.
-                    if (myDelayShuffleCount == 0)
-                    {
-                        this.SetStateFlag(TreeStateFlags.TurnOffShuffle, false);
-                    }
+                    // A shuffle begun before the delay keeps TurnOffShuffle set, so its after-step
+                    // still runs once both the shuffle and the delay have ended.
                     myDelayShuffleCount++;
                 }
                 else
@@ -488,7 +484,7 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
                     myDelayShuffleCount--;
                     // A shuffle that ended while shuffles were delayed left TurnOffShuffle set.
                     // Its after-step runs here, when the last delay is released.
-                    if (myDelayShuffleCount == 0 && this.GetStateFlag(TreeStateFlags.TurnOffShuffle))
+                    if (myDelayShuffleCount == 0 && myShuffleCount == 0 && this.GetStateFlag(TreeStateFlags.TurnOffShuffle))
                     {
                         this.SetStateFlag(TreeStateFlags.TurnOffShuffle, false);
                         this.DoAfterListShuffle();
