@@ -20,7 +20,7 @@ namespace Example
         public BranchFeatures Features { get { return BranchFeatures.Expansions; } }
         public int VisibleItemCount { get { return this.myItems.Length; } }
         public int UpdateCounter { get { return 0; } }
-        public event BranchModificationEventHandler OnBranchModification;
+        public event BranchModificationEventHandler OnBranchModification { add { } remove { } }
 
         public string GetText(int row)
         {

@@ -9,10 +9,6 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
     public enum BranchFeatures
     {
         /// <summary>
-        /// No features.
-        /// </summary>
-        None = 0,
-        /// <summary>
         /// Items of the branch may be expanded. Without it, column 0 of its items never expands.
         /// </summary>
         Expansions = 1,

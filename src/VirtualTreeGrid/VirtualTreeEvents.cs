@@ -107,17 +107,11 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
         private readonly List<PositionTracker[]> myTrackers = new List<PositionTracker[]>();
 
         /// <summary>
-        /// Creates the arguments for a tree.
+        /// Creates the arguments for the tree being shuffled.
         /// </summary>
         public PositionManagerEventArgs(ITree tree)
         {
-            this.Tree = tree;
         }
-
-        /// <summary>
-        /// The tree being shuffled.
-        /// </summary>
-        public ITree Tree { get; private set; }
 
         /// <summary>
         /// Stores positions to follow; a handler of ListShuffleBeginning calls it.
