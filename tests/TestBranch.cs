@@ -13,7 +13,6 @@ namespace VirtualTreeGrid.Tests
         public Dictionary<(int, int), IBranch> Children = new Dictionary<(int, int), IBranch>();
         public int[] JaggedCounts;
         public SubItemCellStyles[] Styles;
-        public int SubItemOptions;
         public System.Action Expanding;
 
         public TestBranch(int count, BranchFeatures features = BranchFeatures.Expansions | BranchFeatures.Removable, int columns = 1)
@@ -45,7 +44,6 @@ namespace VirtualTreeGrid.Tests
                 return this.Items[row];
             }
             this.Expanding?.Invoke();
-            options = column == 0 ? 0 : this.SubItemOptions;
             IBranch child;
             return this.Children.TryGetValue((row, column), out child) ? child : null;
         }
