@@ -67,6 +67,12 @@ namespace VirtualTreeGrid.Tests
             Assert.Null(tree.Root);
             Assert.Equal(0, tree.VisibleItemCount);
             Assert.Equal(0, events);
+
+            // Without a Removable branch nothing is tracked, and nothing is removed.
+            tree = new VirtualTree(false);
+            tree.Root = new TestBranch(3, BranchFeatures.Expansions);
+            tree.RemoveBranch(tree.Root);
+            Assert.Equal(3, tree.VisibleItemCount);
         }
     }
 }

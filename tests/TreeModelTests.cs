@@ -86,6 +86,25 @@ namespace VirtualTreeGrid.Tests
             tree.ToggleExpansion(3, 2);
             Assert.Equal(-2, change);
             Assert.Equal(14, tree.VisibleItemCount);
+
+            // A branch that fails on its second complex cell: the error reaches the caller and the
+            // row stays closed. Toggled again, it opens with its 3 items and the 2 sub item rows
+            // made before the failure.
+            TestBranch failing = MultiColumnBranch();
+            int calls = 0;
+            failing.Expanding = () => { if (++calls == 2) throw new System.InvalidOperationException(); };
+            root.Add(0, 0, failing);
+            Assert.Throws<System.InvalidOperationException>(() => tree.ToggleExpansion(0, 0));
+            Assert.Equal(14, tree.VisibleItemCount);
+            tree.ToggleExpansion(0, 0);
+            Assert.Equal(19, tree.VisibleItemCount);
+            tree.ToggleExpansion(0, 0);
+            Assert.Equal(14, tree.VisibleItemCount);
+
+            // The same failure while a root is set.
+            calls = 0;
+            Assert.Throws<System.InvalidOperationException>(() => tree.Root = failing);
+            Assert.Equal(5, tree.VisibleItemCount);
         }
     }
 }

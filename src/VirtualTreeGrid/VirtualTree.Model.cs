@@ -86,9 +86,16 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
                     this.myRootNode = root;
                     if (root.MultiColumn && root.ComplexColumns)
                     {
-                        int subItemIncr;
-                        this.ExpandInitialComplexSubItems((TREENODE_Multi)root, out subItemIncr);
-                        root.FullSubItemGain += subItemIncr;
+                        int subItemIncr = 0;
+                        try
+                        {
+                            this.ExpandInitialComplexSubItems((TREENODE_Multi)root, out subItemIncr);
+                        }
+                        finally
+                        {
+                            // The rows of the sub items made before a failure are counted too.
+                            root.FullSubItemGain += subItemIncr;
+                        }
                     }
                 }
             }

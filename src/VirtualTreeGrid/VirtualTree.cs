@@ -932,8 +932,8 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
         {
             get
             {
-                // Created on first use. RemoveTrackedNode and LocateTrackedNode read the field
-                // directly.
+                // Created on first use. RemoveTrackedNode reads the field directly, and
+                // LocateTrackedNode finds nothing while it is null.
                 if (myNodeTracker == null)
                 {
                     myNodeTracker = new TrackedTreeNodeCollection();
@@ -951,7 +951,7 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
         }
         private VirtualTree.TREENODE LocateTrackedNode(IBranch branch)
         {
-            return this.myNodeTracker[branch];
+            return this.myNodeTracker == null ? null : this.myNodeTracker[branch];
         }
         /// <summary>
         /// Picks the node type from three things: whether the branch needs tracking or updates,
@@ -1086,9 +1086,15 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
                 }
                 catch (Exception)
                 {
+                    // The failure goes to the caller. The node is left collapsed, as the counts
+                    // of the nodes above it do not hold its rows.
+                    result.Expanded = false;
+                    throw;
                 }
                 catch
                 {
+                    result.Expanded = false;
+                    throw;
                 }
                 finally
                 {
