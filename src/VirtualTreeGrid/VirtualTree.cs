@@ -83,7 +83,7 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
             // max is the column count of the item that owns this row. Every run of a jagged
             // branch stops at the first row of another width.
             int max = last.GetColumnCount(itemPos.Index);
-            level = (int)itemPos.Level;
+            level = itemPos.Level;
             bool attemptFill = true;
             bool jagged = last.JaggedColumns;
             BlankExpansionData bed;
@@ -336,7 +336,7 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
             VirtualTree.ITEMPOSITION pos = this.TrackSingleColumnRow(nextStartRow);
             VirtualTree.TREENODE child;
             VirtualTree.TREENODE last = pos.ParentNode;
-            level = (int)pos.Level;
+            level = pos.Level;
             lastRelativeRow = last.ImmedCount - 1;
             branch = last.Branch;
             firstRelativeRow = pos.Index;
@@ -980,18 +980,18 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
                 if (VirtualTree.TREENODE.RequireUpdatable(features))
                 {
                     tn = !multiBranch ? (!multiSupport
-                        ? (VirtualTree.TREENODE)new VirtualTree.TREENODE_Tracked_Updatable()
+                        ? new VirtualTree.TREENODE_Tracked_Updatable()
                         : (!multiColumnParent
-                        ? (VirtualTree.TREENODE)new VirtualTree.TREENODE_Single_Tracked_Updatable()
+                        ? new VirtualTree.TREENODE_Single_Tracked_Updatable()
                         : new VirtualTree.TREENODE_Complex_Tracked_Updatable()))
                         : new VirtualTree.TREENODE_Multi_Tracked_Updatable();
                 }
                 else
                 {
                     tn = !multiBranch ? (!multiSupport
-                        ? (VirtualTree.TREENODE)new VirtualTree.TREENODE_Tracked()
+                        ? new VirtualTree.TREENODE_Tracked()
                         : (!multiColumnParent
-                        ? (VirtualTree.TREENODE)new VirtualTree.TREENODE_Single_Tracked()
+                        ? new VirtualTree.TREENODE_Single_Tracked()
                         : new VirtualTree.TREENODE_Complex_Tracked()))
                         : new VirtualTree.TREENODE_Multi_Tracked();
                 }
@@ -999,16 +999,16 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
             else if (VirtualTree.TREENODE.RequireUpdatable(features))
             {
                 tn = !multiBranch ? (!multiSupport
-                    ? (VirtualTree.TREENODE)new VirtualTree.TREENODE_Updatable()
-                    : (!multiColumnParent ? (VirtualTree.TREENODE)new VirtualTree.TREENODE_Single_Updatable()
+                    ? new VirtualTree.TREENODE_Updatable()
+                    : (!multiColumnParent ? new VirtualTree.TREENODE_Single_Updatable()
                     : new VirtualTree.TREENODE_Complex_Updatable())) : new VirtualTree.TREENODE_Multi_Updatable();
             }
             else
             {
                 tn = !multiBranch ? (!multiSupport
-                    ? (VirtualTree.TREENODE)new VirtualTree.TREENODE()
+                    ? new VirtualTree.TREENODE()
                     : (!multiColumnParent ? new VirtualTree.TREENODE_Single()
-                        : startNode == null ? (VirtualTree.TREENODE)new VirtualTree.TREENODE_Complex() : startNode)
+                        : startNode == null ? new VirtualTree.TREENODE_Complex() : startNode)
                     ) : new VirtualTree.TREENODE_Multi();
             }
             tn.Branch = branch;
@@ -1235,7 +1235,7 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
                             }
                             SUBITEMNODE subItem;
                             ExpansionOptions expansionOptions = (ExpansionOptions)0;
-                            newNode = ExpandTreeNode((VirtualTree.TREENODE)tn, (VirtualTree.TREENODE)null, row, complexColumns[i], ObjectStyle.SubItemRootBranch,
+                            newNode = ExpandTreeNode(tn, null, row, complexColumns[i], ObjectStyle.SubItemRootBranch,
                                 false, out expansionOptions, out dummy, out dummy2);
                             if (newNode != null)
                             {
