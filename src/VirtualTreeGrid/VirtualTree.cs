@@ -78,14 +78,14 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
             // That is why treeColumn keeps the column that was requested.
             ITEMPOSITION itemPos = this.TrackCell(nextStartRow, ref relativeColumn);
             VirtualTree.TREENODE child;
-            VirtualTree.TREENODE last;
-            last = itemPos.ParentNode;
+            VirtualTree.TREENODE parentNode;
+            parentNode = itemPos.ParentNode;
             // max is the column count of the item that owns this row. Every run of a jagged
             // branch stops at the first row of another width.
-            int max = last.GetColumnCount(itemPos.Index);
+            int max = parentNode.GetColumnCount(itemPos.Index);
             level = itemPos.Level;
             bool attemptFill = true;
-            bool jagged = last.JaggedColumns;
+            bool jagged = parentNode.JaggedColumns;
             BlankExpansionData bed;
             if (itemPos.IsBlank(relativeColumn))
             {
@@ -129,9 +129,9 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
                             }
                             else
                             {
-                                last = itemPos.ParentNode;
+                                parentNode = itemPos.ParentNode;
                                 level = itemPos.Level;
-                                jagged = last.JaggedColumns;
+                                jagged = parentNode.JaggedColumns;
                             }
                         }
                     }
@@ -143,7 +143,7 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
                     {
                         // A level of -1 marks the result as blank rather than as branch items.
                         level = -1;
-                        if (last.ExpandedSubItemGain != 0 && (child = last.GetChildNode(itemPos.Index)) != null)
+                        if (parentNode.ExpandedSubItemGain != 0 && (child = parentNode.GetChildNode(itemPos.Index)) != null)
                         {
                             // Skips the rest of the expanded sub item block in one step. For
                             // example, an ImmedSubItemGain of 3 with a SubItemOffset of 1 gives 3
@@ -164,7 +164,7 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
                     attemptFill = false;
                     // This path assumes that the item is expanded, so GetChildNode returns a node
                     // here.
-                    child = last.GetChildNode(itemPos.Index);
+                    child = parentNode.GetChildNode(itemPos.Index);
                     if (relativeColumn != 0)
                     {
                         // Column 0 keeps its level. Any other column reports the cell as blank
@@ -183,16 +183,16 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
 
             if (attemptFill == true)
             {
-                lastRelativeRow = last.ImmedCount - 1;
+                lastRelativeRow = parentNode.ImmedCount - 1;
                 int nestedIndent = 0;
-                branch = last.Branch;
+                branch = parentNode.Branch;
                 firstRelativeRow = itemPos.Index;
                 trailingBlanks = 0;
                 int lastIndex = itemPos.Index;
                 // Child nodes are kept sorted by Index. The run ends at the first child at or
                 // after the start row that is expanded with items or that has sub item rows,
                 // because rows from another branch are interleaved below it.
-                for (child = last.FirstChild; child != null; child = child.NextSibling)
+                for (child = parentNode.FirstChild; child != null; child = child.NextSibling)
                 {
                     if (itemPos.Index <= child.Index)
                     {
@@ -204,25 +204,25 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
                             if (jagged)
                             {
                                 // Easy design to break, but it asserts validity
-                                int local = child.Index;
-                                for (int lhs = lastIndex + 1; lhs <= local; ++lhs)
+                                int childIndex = child.Index;
+                                for (int rowIndex = lastIndex + 1; rowIndex <= childIndex; ++rowIndex)
                                 {
-                                    if (last.GetColumnCount(lhs) != max)
+                                    if (parentNode.GetColumnCount(rowIndex) != max)
                                     {
-                                        lastRelativeRow = lastIndex = lhs - 1;
-                                        // local is set to -1 to tell the check below that the run
-                                        // was cut short, so the outer loop stops with child set to
-                                        // null.
-                                        local = -1;
+                                        lastRelativeRow = lastIndex = rowIndex - 1;
+                                        // childIndex is set to -1 to tell the check below that
+                                        // the run was cut short, so the outer loop stops with
+                                        // child set to null.
+                                        childIndex = -1;
                                         break;
                                     }
                                 }
-                                if (local == -1)
+                                if (childIndex == -1)
                                 {
                                     child = null;
                                     break;
                                 }
-                                lastIndex = local;
+                                lastIndex = childIndex;
                             }
                             // A complex sub item in this column shows its own items from the
                             // child's row on, so the run ends above that row and the next call
@@ -253,11 +253,11 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
                 // jagged width check.
                 if (jagged && lastIndex < lastRelativeRow)
                 {
-                    for (int assume = lastIndex + 1; assume <= lastRelativeRow; ++assume)
+                    for (int rowIndex = lastIndex + 1; rowIndex <= lastRelativeRow; ++rowIndex)
                     {
-                        if (last.GetColumnCount(assume) != max)
+                        if (parentNode.GetColumnCount(rowIndex) != max)
                         {
-                            lastRelativeRow = assume - 1;
+                            lastRelativeRow = rowIndex - 1;
                             break;
                         }
                     }
@@ -292,13 +292,13 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
                 // levels simpleCell is always false.
                 if (level == 0 && this.MultiColumnSupport)
                 {
-                    if (!last.MultiColumn)
+                    if (!parentNode.MultiColumn)
                     {
-                        simpleCell = last.InSubItemColumn && last.NoChildExpansion;
+                        simpleCell = parentNode.InSubItemColumn && parentNode.NoChildExpansion;
                     }
                     else if (column == 0)
                     {
-                        simpleCell = last.NoChildExpansion;
+                        simpleCell = parentNode.NoChildExpansion;
                     }
                     else
                     {
@@ -335,12 +335,12 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
         {
             VirtualTree.ITEMPOSITION pos = this.TrackSingleColumnRow(nextStartRow);
             VirtualTree.TREENODE child;
-            VirtualTree.TREENODE last = pos.ParentNode;
+            VirtualTree.TREENODE parentNode = pos.ParentNode;
             level = pos.Level;
-            lastRelativeRow = last.ImmedCount - 1;
-            branch = last.Branch;
+            lastRelativeRow = parentNode.ImmedCount - 1;
+            branch = parentNode.Branch;
             firstRelativeRow = pos.Index;
-            for (child = last.FirstChild; child != null; child = child.NextSibling)
+            for (child = parentNode.FirstChild; child != null; child = child.NextSibling)
             {
                 if (pos.Index <= child.Index)
                 {
@@ -511,34 +511,34 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
                 try
                 {
                     ay(this, pm);
-                    TREENODE item;
-                    int upper, row, column;
-                    int capUpper, capLower;
+                    TREENODE node;
+                    int index, row, column;
+                    int upperBound, lowerBound;
                     foreach (PositionTracker[] tracking in pm)
                     {
-                        capUpper = tracking.GetUpperBound(0);
-                        capLower = tracking.GetLowerBound(0);
-                        for (upper = capLower; upper <= capUpper; upper++)
+                        upperBound = tracking.GetUpperBound(0);
+                        lowerBound = tracking.GetLowerBound(0);
+                        for (index = lowerBound; index <= upperBound; index++)
                         {
-                            if (this.TrackPosition(ref tracking[upper], out item, out row, out column))
+                            if (this.TrackPosition(ref tracking[index], out node, out row, out column))
                             {
                                 if (pHead != null)
                                 {
                                     // Nodes are appended at the tail to keep the list in order. If
                                     // Add returns false, the code falls through and the tracker is
                                     // cleared.
-                                    if (NODEPOSITIONTRACKER.Add(item, tracking, upper, row, column, ref pTail))
+                                    if (NODEPOSITIONTRACKER.Add(node, tracking, index, row, column, ref pTail))
                                     {
                                         continue;
                                     }
                                 }
-                                else if (NODEPOSITIONTRACKER.Add(item, tracking, upper, row, column, ref pHead))
+                                else if (NODEPOSITIONTRACKER.Add(node, tracking, index, row, column, ref pHead))
                                 {
                                     pTail = pHead;
                                     continue;
                                 }
                             }
-                            ClearPositionTracker(ref tracking[upper]);
+                            ClearPositionTracker(ref tracking[index]);
                         }
                     }
                 }
@@ -678,7 +678,7 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
         {
             // The same branch can be shown by several nodes. They are chained through NextNode,
             // and each one is removed in turn.
-            VirtualTree.TREENODE parentTn = this.LocateTrackedNode(branch);
+            VirtualTree.TREENODE nextNode = this.LocateTrackedNode(branch);
 
             VirtualTree.TREENODE node;
             int prevItemCount, prevSubItemGain;
@@ -690,22 +690,22 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
             // Positions are only computed when a listener needs the change events, because finding
             // an absolute row means walking the tree.
             bool maintainState = multiCol || listBox;
-            while ((node = parentTn) != null)
+            while ((node = nextNode) != null)
             {
-                int row, relativeColumn;
+                int row, singleColumnRow;
                 row = -1;
-                relativeColumn = -1;
+                singleColumnRow = -1;
                 int absColumn = 0;
 
                 // The next node is read before this one is freed, because the link is lost once
                 // the node is gone.
-                parentTn = node.NextNode;
+                nextNode = node.NextNode;
                 if (maintainState)
                 {
                     VirtualTree.TREENODE locateNode = node;
                     // The absolute position has to be found before the counts change and the node
                     // is unlinked. After that it can no longer be located.
-                    VirtualTreeCoordinate coordinate = this.EnumAbsoluteIndices(-1, ref locateNode, out relativeColumn);
+                    VirtualTreeCoordinate coordinate = this.EnumAbsoluteIndices(-1, ref locateNode, out singleColumnRow);
                     if (coordinate.IsValid)
                     {
                         row = coordinate.Row;
@@ -796,7 +796,7 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
                                 this, row, absColumn, -prevItemCount - prevSubItemGain, row, 0, null, true));
                         }
                     }
-                    if (listBox && relativeColumn != -1)
+                    if (listBox && singleColumnRow != -1)
                     {
                         ITree singleColumn = SingleColumnTree;
                         // The single-column view only counts FullCount rows, so sub item gain is
@@ -806,14 +806,14 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
                             if (GetStateFlag(TreeStateFlags.FireSingleColumnOnDisplayDataChanged))
                             {
                                 ((SingleColumnView)singleColumn).myOnDisplayDataChanged(singleColumn,
-                                    new DisplayDataChangedEventArgs(singleColumn, VirtualTreeDisplayDataChanges.VisibleElements, relativeColumn, 0, 1));
+                                    new DisplayDataChangedEventArgs(singleColumn, VirtualTreeDisplayDataChanges.VisibleElements, singleColumnRow, 0, 1));
                             }
                         }
                         else if (GetStateFlag(TreeStateFlags.FireSingleColumnItemCountChanged))
                         {
                             this.DelayTurnOffSingleColumnRedraw();
                             ((SingleColumnView)singleColumn).myItemCountChanged(singleColumn,
-                                    new ItemCountChangedEventArgs(singleColumn, relativeColumn, 0, -prevItemCount, relativeColumn, 0, null, true));
+                                    new ItemCountChangedEventArgs(singleColumn, singleColumnRow, 0, -prevItemCount, singleColumnRow, 0, null, true));
                         }
                     }
                 }
@@ -1107,16 +1107,16 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
             int row, int column, ObjectStyle branchStyle,
             bool insertNewChild, out ExpansionOptions expansionOptions, out int itemIncr, out bool requireInitialSubItemExpansion)
         {
-            VirtualTree.TREENODE parent, preSibling, tnChild;
+            VirtualTree.TREENODE newNode, preSibling, tnChild;
             VirtualTree.TREENODE result = null;
-            IBranch item;
+            IBranch branch;
             try
             {
                 // While GetObject runs, InExpansion makes Redraw and DelayRedraw changes from the
                 // branch be ignored. The finally block clears the flag even if the branch throws.
                 this.SetStateFlag(TreeStateFlags.InExpansion, true);
                 int options = 0;
-                item = parentNode.Branch.GetObject(row, column, branchStyle, ref options) as IBranch;
+                branch = parentNode.Branch.GetObject(row, column, branchStyle, ref options) as IBranch;
                 expansionOptions = (ExpansionOptions)options;
             }
             finally
@@ -1126,29 +1126,29 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
             itemIncr = 0;
             requireInitialSubItemExpansion = false;
             result = null;
-            if (item != null)
+            if (branch != null)
             {
-                itemIncr = item.VisibleItemCount;
+                itemIncr = branch.VisibleItemCount;
                 bool allowMultiColumn = true;
-                parent = VirtualTree.CreateTreeNode(startNode, item, this, allowMultiColumn, parentNode.InSubItemColumn, parentNode.MultiColumn);
-                parent.Index = row;
+                newNode = VirtualTree.CreateTreeNode(startNode, branch, this, allowMultiColumn, parentNode.InSubItemColumn, parentNode.MultiColumn);
+                newNode.Index = row;
                 // The new node starts expanded, with all of the branch's visible items counted as
                 // its own.
-                parent.ImmedCount = parent.FullCount = itemIncr;
-                if (allowMultiColumn && parent.MultiColumn && parent.ComplexColumns)
+                newNode.ImmedCount = newNode.FullCount = itemIncr;
+                if (allowMultiColumn && newNode.MultiColumn && newNode.ComplexColumns)
                 {
                     requireInitialSubItemExpansion = true;
                 }
-                parent.Expanded = true;
-                parent.AllowRecursion = (expansionOptions & ExpansionOptions.BlockRecursion) == 0;
-                parent.UpdateDelayed = false;
-                parent.Parent = parentNode;
-                if (parent.Dynamic)
+                newNode.Expanded = true;
+                newNode.AllowRecursion = (expansionOptions & ExpansionOptions.BlockRecursion) == 0;
+                newNode.UpdateDelayed = false;
+                newNode.Parent = parentNode;
+                if (newNode.Dynamic)
                 {
-                    this.AddTrackedNode(item, parent);
+                    this.AddTrackedNode(branch, newNode);
                 }
 
-                result = parent;
+                result = newNode;
 
                 // The new node is linked in so the siblings stay sorted by Index. When startNode
                 // is given, CreateTreeNode has already placed it.
@@ -1161,17 +1161,17 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
                         while (row >= tnChild.Index && (tnChild = (preSibling = tnChild).NextSibling) != null);
                         if (preSibling != null)
                         {
-                            preSibling.NextSibling = parent;
+                            preSibling.NextSibling = newNode;
                         }
                         else
                         {
-                            parentNode.FirstChild = parent;
+                            parentNode.FirstChild = newNode;
                         }
-                        parent.NextSibling = tnChild;
+                        newNode.NextSibling = tnChild;
                     }
                     else
                     {
-                        parentNode.FirstChild = parent;
+                        parentNode.FirstChild = newNode;
                     }
                 }
             }
