@@ -22,7 +22,7 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
         /// <summary>
         /// Enumerate the branch items within the specified column only.
         /// </summary>
-        /// <param name="column">The column to be enumerated/< /param>
+        /// <param name="column">The column to be enumerated</param>
         /// <param name="columnPermutation">defines an order in which to enumerate the column.</param>
         /// <param name="returnBlankAnchors">Whether or not blank cells should be returned as null. If this is false, no blank
         /// cells will be in the enumeration at all.</param>
@@ -47,7 +47,7 @@ namespace Microsoft.VisualStudio.VirtualTreeGrid
         /// <summary>
         /// Enumerate the branch items within the specified column only.
         /// </summary>
-        /// <param name="column">The column to be enumerated/< /param>
+        /// <param name="column">The column to be enumerated</param>
         /// <param name="columnPermutation">defines an order in which to enumerate the column.</param>
         /// <param name="returnBlankAnchors">Whether or not blank cells should be returned as null. If this is false, no blank
         /// cells will be in the enumeration at all.</param>
